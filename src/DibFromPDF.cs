@@ -1,7 +1,6 @@
 using System;
 using GdPicture9;
 using System.Runtime.InteropServices;
-using SyneRio.Pdf2ImageCom;
 
 namespace SyneRio.Pdf2ImageCom
 {
@@ -141,7 +140,7 @@ namespace SyneRio.Pdf2ImageCom
                 {
                     PDF.SelectPage(nPage);
 
-                    int hImg = PDF.RenderPageToGdPictureImage((float)nDPI, true);
+                    int hImg = PDF.RenderPageToGdPictureImage(nDPI, true);
                     GdPictureImaging Imaging = new GdPictureImaging();
 
                     // 1 gives 1bpp, both 4 and 8 give 8bpp with the 216-colour palette, and 24 or
@@ -169,16 +168,16 @@ namespace SyneRio.Pdf2ImageCom
                     Imaging.ReleaseGdPictureImage(hImg);
                     PDF.CloseDocument();
 
-                    return (IntPtr)pRes;
+                    return pRes;
                 }
 
                 // A zero pointer means the load failed or something threw, so callers must test
                 // for IntPtr.Zero.
-                return (IntPtr)0;
+                return IntPtr.Zero;
             }
             catch (Exception)
             {
-                return (IntPtr)0;
+                return IntPtr.Zero;
             }
         }
 
@@ -196,14 +195,14 @@ namespace SyneRio.Pdf2ImageCom
                     IntPtr pRes = Imaging.GetDibFromGdPictureImage(hImg);
                     Imaging.ReleaseGdPictureImage(hImg);
 
-                    return (IntPtr)pRes;
+                    return pRes;
                 }
 
-                return (IntPtr)0;
+                return IntPtr.Zero;
             }
             catch (Exception)
             {
-                return (IntPtr)0;
+                return IntPtr.Zero;
             }
         }
 
@@ -219,14 +218,14 @@ namespace SyneRio.Pdf2ImageCom
                     IntPtr pRes = Imaging.GetDibFromGdPictureImage(hImg);
                     Imaging.ReleaseGdPictureImage(hImg);
 
-                    return (IntPtr)pRes;
+                    return pRes;
                 }
 
-                return (IntPtr)0;
+                return IntPtr.Zero;
             }
             catch (Exception)
             {
-                return (IntPtr)0;
+                return IntPtr.Zero;
             }
         }
     }
